@@ -10,7 +10,7 @@ namespace TIR_Loader
             String CleverCode = vmCleverCode(args);
             Loader _loader = new Loader();
             if(_loader.Status != LoaderStatus.Error)
-                _loader.Work("tuneintoreading", null, null);
+                _loader.Work(CleverCode, registerCode, null);
             Console.WriteLine("OK"); 
             Console.ReadLine();
         }
