@@ -95,10 +95,10 @@ namespace TIR.Tests
         [Fact]
         public void RegisterWritesSchoolIniAndUnknownCouponCrashes()
         {
-            Run.Program("TIR_Loader.exe", "-r ABC-123", _work);
+            Run.Program("TIR_Loader.exe", "-r ABC-123", _work, null, "Zoë");
             String ini = File.ReadAllText(Path.Combine(_install, "TIR8_Data", "school.ini"));
             Assert.Contains("name=Springfield Elementary", ini);
-            Assert.Contains("username=" + Environment.UserName, ini);
+            Assert.Contains("username=Zoë", ini);
             Assert.False(Directory.Exists(Path.Combine(_user, "temp")));
 
             Loader loader = new Loader();
@@ -138,6 +138,7 @@ namespace TIR.Tests
 
             Assert.Equal(LoaderStatus.Error, loader.Status);
             Assert.Equal("Fetch file 'welcome.txt' failed.", loader.LastMessage);
+            Assert.Empty(Directory.GetFiles(_install, "*", SearchOption.AllDirectories));
             Thread.Sleep(500);
             Assert.False(File.Exists(Path.Combine(_user, "launched.txt")));
         }
@@ -156,6 +157,7 @@ namespace TIR.Tests
             Assert.Equal(LoaderStatus.Error, loader.Status);
             Assert.StartsWith("Unpack failed", loader.LastMessage);
             Assert.False(File.Exists(Path.Combine(_user, "outside.txt")));
+            Assert.Empty(Directory.GetFiles(_install, "*", SearchOption.AllDirectories));
         }
 
         [Fact]

@@ -12,7 +12,7 @@ namespace TIR.Tests
         /// <summary>
         /// Runs a program of the build output under mono, as the README starts it, and returns what it printed.
         /// </summary>
-        public static String Program(String exe, String arguments, String workDir, String registryPath = null)
+        public static String Program(String exe, String arguments, String workDir, String registryPath = null, String user = null)
         {
             ProcessStartInfo info = new ProcessStartInfo("mono", String.Format("\"{0}\" {1}", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe), arguments))
             {
@@ -23,6 +23,8 @@ namespace TIR.Tests
             };
             if(registryPath != null)
                 info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registryPath;
+            if(user != null)
+                info.EnvironmentVariables["USER"] = user;
             using(Process process = Process.Start(info))
             {
                 process.StandardInput.Close();

@@ -129,8 +129,8 @@ namespace TIR_Loader
                                         userLauncher = Environment.ExpandEnvironmentVariables(_localConfig.LauncherFile);
                                     }
                                 }
-                                String[] args = Environment.GetCommandLineArgs();
-                                String arguments = String.Join(" ", args);
+                                String[] args = Environment.GetCommandLineArgs().Skip(1).ToArray();
+                                String arguments = String.Join(" ", args.Select(a => String.Format("\"{0}\"", a)));
                                 if(!String.IsNullOrEmpty(cleverCode))
                                     arguments += String.Format(" -cl \"{0}\"", cleverCode);
                                 if(!String.IsNullOrEmpty(userLauncher))
@@ -227,7 +227,7 @@ namespace TIR_Loader
             string credentials = System.Convert.ToBase64String(Encoding.ASCII.GetBytes(cUserNameDefault + ":" + cPasswordDefault));
             String xmlPost = XmlSerializeToStringUTF8(vComputer, vSerializerNames);
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(requestUri);
-            byte[] data = Encoding.ASCII.GetBytes(xmlPost);
+            byte[] data = Encoding.UTF8.GetBytes(xmlPost);
             request.Method = "POST";
             request.ContentType = "application/xml";
             request.ContentLength = data.Length;
@@ -236,8 +236,10 @@ namespace TIR_Loader
             {
                 stream.Write(data, 0, data.Length);
             }
-            var response = (HttpWebResponse)request.GetResponse();
-            var responseString = new StreamReader(response.GetResponseStream()).ReadToEnd();
+            String responseString;
+            using(var response = (HttpWebResponse)request.GetResponse())
+            using(var reader = new StreamReader(response.GetResponseStream()))
+                responseString = reader.ReadToEnd();
             string installerDir = Environment.ExpandEnvironmentVariables(_folderConfig.ConfigProperties.Entry.Find(p => p.Key == "LHSS_INSTALLATION_DIR").Text);
             installerDir = Path.Combine(installerDir, "TIR8_Data");
             if(!Directory.Exists(installerDir))
@@ -419,6 +421,8 @@ namespace TIR_Loader
                                         ProcessStartInfo chmodInfo = new ProcessStartInfo { FileName = "chmod", Arguments = "+x '" + EscapeSingleQuoted(outputPath) + "'" };
                                         Process chmodp = new Process { StartInfo = chmodInfo };
                                         chmodp.Start();
+                                        chmodp.WaitForExit();
+                                        chmodp.Close();
                                     }
                                 }
                             }
@@ -441,7 +445,8 @@ namespace TIR_Loader
                 Log.Write("Giving Linux permissions before merge for installation folder: {0}", installationDir);
                 vmGiveLinuxPermissions(installationDir);
             }
-            MergeFolders(new DirectoryInfo(tempDir), new DirectoryInfo(installationDir));
+            if(Status != LoaderStatus.Error)
+                MergeFolders(new DirectoryInfo(tempDir), new DirectoryInfo(installationDir));
             if(IsLinux && !String.IsNullOrEmpty(installationDir))
             {
                 Log.Write("Giving Linux permissions after merge for installation folder: {0}", installationDir);
