@@ -31,8 +31,8 @@ namespace TIR_Loader
         {
             get
             {
-                int p = (int)Environment.OSVersion.Platform;
-                return (p == 4) || (p == 128) || (p == 6);
+                PlatformID p = Environment.OSVersion.Platform;
+                return (p == PlatformID.Unix) || ((int)p == 128) || (p == PlatformID.MacOSX);
             }
         }
         #endregion
@@ -44,7 +44,7 @@ namespace TIR_Loader
         private FileList _fileList;
         private GetApplicationPathDelegate _getApplicationPathDelegate;
         public const string cFileNameSchoolINI = "school.ini";
-        private String ApplicationPathDelegate
+        private String ApplicationPath
         {
             get
             {
@@ -169,7 +169,7 @@ namespace TIR_Loader
             if(fetch.Success)
             {
                 String xml = Encoding.UTF8.GetString(fetch.ResponseData);
-                String newFile = Path.Combine(ApplicationPathDelegate, fileName);
+                String newFile = Path.Combine(ApplicationPath, fileName);
                 _remoteConfig = new RemoteConfig(xml);
                 if(!_remoteConfig.InitSuccess)
                     vmRaiseOnStatusChanged(LoaderStatus.Error, String.Format("Error init remote config from xml '{0}'", newFile));
@@ -204,11 +204,11 @@ namespace TIR_Loader
         {
             Entry serverTag = _remoteConfig.ConfigProperties.Entry.Find(p => p.Key == "server");
             if(serverTag == null || String.IsNullOrEmpty(serverTag.Text)) throw new Exception("RemoteConfig file dooes not contaion key 'server'");
-            String serverAdress = serverTag.Text;
-            Entry reserevCouponTag = _remoteConfig.ConfigProperties.Entry.Find(p => p.Key == "reservecoupon");
-            if(reserevCouponTag == null || String.IsNullOrEmpty(reserevCouponTag.Text)) throw new Exception("RemoteConfig file dooes not contaion key 'reservecoupon'");
-            String apiPath = reserevCouponTag.Text;
-            string requestUri = String.Format("{0}/{1}", serverAdress, apiPath);
+            String serverAddress = serverTag.Text;
+            Entry reserveCouponTag = _remoteConfig.ConfigProperties.Entry.Find(p => p.Key == "reservecoupon");
+            if(reserveCouponTag == null || String.IsNullOrEmpty(reserveCouponTag.Text)) throw new Exception("RemoteConfig file dooes not contaion key 'reservecoupon'");
+            String apiPath = reserveCouponTag.Text;
+            string requestUri = String.Format("{0}/{1}", serverAddress, apiPath);
             aNumberCoupon = aNumberCoupon.Replace("-", String.Empty);
             VComputerScheme vComputer = new VComputerScheme();
             vComputer.Isactive = "true";
@@ -274,7 +274,7 @@ namespace TIR_Loader
             if(fetch.Success)
             {
                 String xml = Encoding.UTF8.GetString(fetch.ResponseData);
-                String newFile = Path.Combine(ApplicationPathDelegate, fileName);
+                String newFile = Path.Combine(ApplicationPath, fileName);
                 _folderConfig = new FolderConfig(xml);
                 if(!_folderConfig.InitSuccess)
                     vmRaiseOnStatusChanged(LoaderStatus.Error, String.Format("Error init folder config from xml '{0}'", newFile));
@@ -305,7 +305,7 @@ namespace TIR_Loader
             if(fetch.Success)
             {
                 String xml = Encoding.UTF8.GetString(fetch.ResponseData);
-                String newFile = Path.Combine(ApplicationPathDelegate, fileName);
+                String newFile = Path.Combine(ApplicationPath, fileName);
                 _fileList = new FileList(xml);
                 if(!_fileList.InitSuccess)
                     vmRaiseOnStatusChanged(LoaderStatus.Error, String.Format("Error init file list from xml '{0}'", newFile));
@@ -380,7 +380,6 @@ namespace TIR_Loader
                         Directory.CreateDirectory(fi.DirectoryName);
                     DownloadFile(new Uri(updateFileUri), fi.FullName);
                     stopWatch.Stop();
-                    var updateFileTimeElapsed = stopWatch.ElapsedMilliseconds;
                     Log.Write("Fetch Time Elapsed milliseconds: '{0}'.", stopWatch.ElapsedMilliseconds);
                     if(_fileDownloadError)
                     {
@@ -436,8 +435,8 @@ namespace TIR_Loader
                         }
                     }
                 }
-                Double percetage = (Double)_localUpdateFileProgress / (Double)_totalUpdateFileLength * 50;
-                vmRaiseOnProgressChanged(_localCurrentProgress + (Int32)percetage);
+                Double percentage = (Double)_localUpdateFileProgress / _totalUpdateFileLength * cPercent;
+                vmRaiseOnProgressChanged(_localCurrentProgress + (Int32)percentage);
             }
             vmRaiseOnProgressChanged(90);
             if(IsLinux && !String.IsNullOrEmpty(installationDir))
@@ -524,8 +523,8 @@ namespace TIR_Loader
         public void HandleDownloadProgress(object sender, DownloadProgressChangedEventArgs args)
         {
             long totalProgress = _localUpdateFileProgress + args.BytesReceived;
-            Double percetage = (Double)totalProgress / (Double)_totalUpdateFileLength * 50;
-            vmRaiseOnProgressChanged(_localCurrentProgress + (Int32)percetage);
+            Double percentage = (Double)totalProgress / _totalUpdateFileLength * cPercent;
+            vmRaiseOnProgressChanged(_localCurrentProgress + (Int32)percentage);
         }
         public static void MergeFolders(DirectoryInfo source, DirectoryInfo target)
         {
