@@ -20,8 +20,7 @@ namespace TIR_Loader
             string CleverCode = string.Empty;
             if(args != null && args.Length == 1)
             {
-                string arg0 = args[0];
-                string[] arrayClever = arg0.Split(new char[] { ':' });
+                string[] arrayClever = args[0].Split(new char[] { ':' });
                 if(arrayClever != null && arrayClever.Length == 2)
                 {
                     CleverCode = arrayClever[1];
